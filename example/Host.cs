@@ -25,7 +25,7 @@ namespace HoloHuntress.Example
 		}
 
 		// BepInEx's part: each plugin becomes a component, and Unity calls its Start before the first frame.
-		public static void StartPlugins(Assembly assembly)
+		private static void StartPlugins(Assembly assembly)
 		{
 			GameObject manager = new GameObject("BepInEx_Manager");
 			foreach (Type type in assembly.GetTypes().Where(type => type.GetCustomAttribute<BepInPlugin>() != null))
