@@ -77,18 +77,10 @@ namespace UnityEngine
 
 		public T[] GetComponentsInChildren<T>(bool includeInactive)
 		{
-			List<T> found = new List<T>();
-			AddComponentsInChildren(found, includeInactive);
-			return found.ToArray();
-		}
-
-		private void AddComponentsInChildren<T>(List<T> found, bool includeInactive)
-		{
-			if (!activeSelf && !includeInactive)
-				return;
-			found.AddRange(components.OfType<T>());
+			List<T> found = components.OfType<T>().ToList();
 			for (int i = 0; i < transform.childCount; i++)
-				transform.GetChild(i).gameObject.AddComponentsInChildren(found, includeInactive);
+				found.AddRange(transform.GetChild(i).gameObject.GetComponentsInChildren<T>(includeInactive));
+			return found.ToArray();
 		}
 
 		internal void RemoveComponent(Component component)
