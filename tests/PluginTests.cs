@@ -100,6 +100,16 @@ namespace HoloHuntress.Tests
 			host.Skins[2].Apply(host.Model);
 			AssertAccessories();
 			host.Skins[0].Apply(host.Model);
+
+			// A second Huntress, as in multiplayer: each model's accessories come off with its own skin only.
+			GameObject other = Host.BuildHuntressBody().GetComponent<ModelLocator>().modelTransform.gameObject;
+			host.Skins[1].Apply(host.Model);
+			host.Skins[1].Apply(other);
+			host.Skins[0].Apply(host.Model);
+			Assert.Empty(host.Model.GetComponentsInChildren<DynamicBone>(true));
+			Assert.Equal(4, other.GetComponentsInChildren<DynamicBone>(true).Length);
+			host.Skins[0].Apply(other);
+			Assert.Empty(other.GetComponentsInChildren<DynamicBone>(true));
 		}
 
 		[Fact]

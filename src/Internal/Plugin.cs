@@ -40,7 +40,7 @@ namespace HoloHuntress
 				if (!SkinDefs.TryGetValue(self.nameToken, out SkinDef skin))
 				{
 					if (modifications != null)
-						ClearSkinModifications(LastModelObject, modifications);
+						ClearSkinModifications(modelObject, modifications);
 					return;
 				}
 				if (modifications == null)
@@ -88,7 +88,7 @@ namespace HoloHuntress
 
 			foreach (Modification modification in ModificationList)
             {
-				  if(modification.parentSkinToken == skindef.nameToken)    ApplyModification(modelObject, characterModel,modification,modifications);
+				  if(modification.parentSkinToken == skindef.nameToken)    ApplyModification(modelObject, characterModel,modification.Clone(),modifications);
             }
 		}
 
@@ -255,6 +255,11 @@ namespace HoloHuntress
 				{
 					Debug.LogWarning("Asset at " + PrefabPath + " was not loaded");
 				}
+			}
+			// each model gets its own copy, so that its dynamic state below is not shared with other models
+			public Modification Clone()
+			{
+				return (Modification)MemberwiseClone();
 			}
 			public string prefabpath;
 			public string bodyname;
