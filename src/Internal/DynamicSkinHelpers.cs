@@ -12,7 +12,7 @@ namespace DynamicSkinBuilder
 				.Where(renderer => renderer.transform.parent == modelObject.transform).ToArray();
 		}
 
-		public static int FindBoneIndex2(Transform parentBone, List<Transform> bones)
+		public static int FindBoneIndex(Transform parentBone, List<Transform> bones)
 		{
 			int index = bones.IndexOf(parentBone) + 1;
 			while (index < bones.Count && bones[index].IsChildOf(parentBone))

@@ -110,7 +110,7 @@ namespace HoloHuntress
 				var target = DynamicSkinHelpers.GetBaseSkinRenderers(modelObject);
 				var bonelist = target[0].bones.ToList();
 
-				var index = DynamicSkinHelpers.FindBoneIndex2(parent_child, bonelist);
+				var index = DynamicSkinHelpers.FindBoneIndex(parent_child, bonelist);
 				var newbones = DynamicSkinHelpers.BoneArrayBuilder(modification.instance.transform);
 				bonelist.InsertRange(index, newbones);
 				modification.boneIndex = index;
