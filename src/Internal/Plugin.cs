@@ -357,14 +357,14 @@ namespace HoloHuntress
 		private class DynamicBoneColliderData
 		{
 			public DynamicBoneColliderData(string parent_name, DynamicBoneCollider.Direction direction, Vector3 Center, DynamicBoneCollider.Bound bound,
-				float radius, float heaight)
+				float radius, float height)
 			{
 				m_parent_name = parent_name;
 				m_Direction = direction;
 				m_Center = Center;
 				m_Bound = bound;
 				m_Radius = radius;
-				m_Height = heaight;
+				m_Height = height;
 			}
 			public string m_parent_name;
 			public DynamicBoneCollider.Direction m_Direction;
