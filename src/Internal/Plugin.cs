@@ -94,7 +94,6 @@ namespace HoloHuntress
 
 		private static void ApplyModification(GameObject modelObject, CharacterModel characterModel,Modification modification, AppliedModifications modifications)
         {
-			string bodyname = modification.bodyname;
 			string parent_name = modification.parentname;
 			Transform parent_child = Utils.FindChildInTree(modelObject.transform, parent_name);
 			GameObject instance;
