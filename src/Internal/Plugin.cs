@@ -175,7 +175,7 @@ namespace HoloHuntress
 
 				dynamicBone.m_Colliders = dbcolliders;
 
-				dynamicBone.m_Exclusions = (new List<Transform>());
+				dynamicBone.m_Exclusions = new List<Transform>();
 				foreach (string exclusion in dynamic_bone_data.m_Exclusions)
 				{
 					Transform t = Utils.FindChildInTree(rootcopy, exclusion);
@@ -283,8 +283,8 @@ namespace HoloHuntress
 		private class AppliedModifications
 		{
 			//defines applied modifications
-			public Stack<HoloHuntressPlugin.Modification> BaseModelModifications = new Stack<Modification>();
-			public List<HoloHuntressPlugin.Modification> OtherModifications = new List<Modification>();
+			public Stack<Modification> BaseModelModifications = new Stack<Modification>();
+			public List<Modification> OtherModifications = new List<Modification>();
 		}
 
 		//define dynamic bone data, a class to send it all
